@@ -33,7 +33,8 @@ public static class GameProcess
         game.ErrorDataReceived += Read;
         // This is needed for Exited to fire, and Exited is what closes the log.
         game.EnableRaisingEvents = true;
-        game.Exited += (_, _) => { lock (log) log.Dispose(); };
+        // Exited can come before the last output lines: WaitForExitAsync also waits for both streams to end.
+        game.Exited += async (_, _) => { await game.WaitForExitAsync(); lock (log) log.Dispose(); };
         game.BeginOutputReadLine();
         game.BeginErrorReadLine();
         return game;
