@@ -56,8 +56,8 @@ try
 
     var packs = await api.GetPacksAsync();
     foreach (var p in packs)
-        Console.WriteLine($"Сборка {p.Code}: {p.Title}, {DiscordStatus.KindLabel(p.Kind)}, онлайн {p.Online}" +
-                          (p.Maintenance ? ", на обслуживании" : ""));
+        Console.WriteLine($"Сборка {p.Code}: {p.Title}, {DiscordStatus.KindLabel(p.Kind)}, онлайн {p.Online}, " +
+                          $"обслуживание: {(p.Maintenance ? "да" : "нет")}");
     var pack = packs.FirstOrDefault(p => p.Code == (args.Length > 2 ? args[2] : settings.LastPack)) ?? packs[0];
 
     var platform = OperatingSystem.IsWindows() ? "windows" : OperatingSystem.IsMacOS() ? "macos" : "linux";
