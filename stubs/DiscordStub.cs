@@ -68,7 +68,7 @@ sealed class DiscordStub : BackgroundService
                 }
             }
         }
-        catch (Exception e) when (e is IOException or OperationCanceledException or System.Text.Json.JsonException) { }
+        catch (Exception e) when (e is IOException or OperationCanceledException or JsonException) { }
     }
 
     static async Task Send(Stream s, int op, JsonObject body, CancellationToken ct) =>

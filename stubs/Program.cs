@@ -28,11 +28,11 @@ IResult Error(int status, string error, string message) => Results.Json(new { er
 JsonArray Accounts() => Load("accounts.json").AsArray();
 string Sha256(byte[] bytes) => Convert.ToHexStringLower(SHA256.HashData(bytes));
 
-// Все файлы сборки с их метаданными из pack.json; хеш и размер — по байтам на диске.
-List<JsonObject> PackFiles(string code, string baseUrl)
+// Все файлы сборки с их метаданными из pack.json; хеш и размер — по байтам на диске. Адреса нет: он от запроса.
+List<JsonObject> PackFiles(string code, JsonNode packJson)
 {
     var dir = Path.Combine(data, "packs", code, "files");
-    var meta = Load("packs", code, "pack.json")["files"]!.AsObject();
+    var meta = packJson["files"]!.AsObject();
     return Directory.EnumerateFiles(dir, "*", SearchOption.AllDirectories).Order(StringComparer.Ordinal).Select(full =>
     {
         var path = Path.GetRelativePath(dir, full).Replace('\\', '/');
@@ -45,19 +45,18 @@ List<JsonObject> PackFiles(string code, string baseUrl)
             ["kind"] = (string?)m?["kind"] ?? "file",
             ["sha256"] = Sha256(bytes),
             ["size"] = bytes.Length,
-            ["url"] = $"{baseUrl}packs/{code}/files/{path}",
             ["overwrite"] = (bool?)m?["overwrite"] ?? true,
         };
     }).ToList();
 }
 
 // Хеш манифеста — по файлам всех платформ: меняется, когда меняется любой файл.
-string ManifestSha(string code) =>
-    Sha256(JsonSerializer.SerializeToUtf8Bytes(PackFiles(code, "").Select(f => f.ToJsonString())));
+string ManifestSha(List<JsonObject> files) =>
+    Sha256(JsonSerializer.SerializeToUtf8Bytes(files.Select(f => f.ToJsonString())));
 
-JsonObject Pack(string code)
+JsonObject Pack(string code, JsonNode packJson)
 {
-    var pack = Load("packs", code, "pack.json")["pack"]!.AsObject();
+    var pack = packJson["pack"]!.DeepClone().AsObject();
     pack["code"] = code;
     return pack;
 }
@@ -78,12 +77,12 @@ app.MapGet("/api/v1/launcher/packs", () => Results.Json(new
     packs = Directory.EnumerateDirectories(Path.Combine(data, "packs")).Select(Path.GetFileName).Order(StringComparer.Ordinal).Select(code =>
     {
         var json = Load("packs", code!, "pack.json");
-        var summary = Pack(code!);
+        var summary = Pack(code!, json);
         foreach (var (key, value) in json["summary"]!.AsObject()) summary[key] = value?.DeepClone();
         summary["release"] = new JsonObject
         {
             ["version"] = (string?)json["release"]!["version"],
-            ["manifestSha256"] = ManifestSha(code!),
+            ["manifestSha256"] = ManifestSha(PackFiles(code!, json)),
             ["publishedAt"] = (string?)json["release"]!["publishedAt"],
         };
         return summary;
@@ -94,15 +93,18 @@ app.MapGet("/api/v1/launcher/packs/{code}/manifest", (string code, string? platf
 {
     if (!File.Exists(Path.Combine(data, "packs", Path.GetFileName(code), "pack.json")))
         return Error(404, "NotFound", $"Сборка {code} не найдена");
-    var release = Load("packs", code, "pack.json")["release"]!.AsObject();
+    var json = Load("packs", code, "pack.json");
+    var files = PackFiles(code, json);
+    var release = json["release"]!.DeepClone().AsObject();
     release.Remove("publishedAt");
-    release["manifestSha256"] = ManifestSha(code);
+    release["manifestSha256"] = ManifestSha(files);
+    foreach (var f in files) f["url"] = $"{BaseUrl(req)}packs/{code}/files/{f["path"]}";
     return Results.Json(new
     {
-        pack = Pack(code),
+        pack = Pack(code, json),
         release,
         yggdrasil = BaseUrl(req) + "api/yggdrasil",
-        files = PackFiles(code, BaseUrl(req)).Where(f => (string?)f["platform"] is "any" || (string?)f["platform"] == platform),
+        files = files.Where(f => (string?)f["platform"] is "any" || (string?)f["platform"] == platform),
     });
 });
 

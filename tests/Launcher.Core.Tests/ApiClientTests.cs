@@ -7,7 +7,7 @@ namespace Launcher.Core.Tests;
 public class ApiClientTests
 {
     const string Steve = """{"id":"3f1c2a9b7d4e4f6a8b0c1d2e3f4a5b6c","name":"Steve"}""";
-    static readonly Session Session = new("tok", "client", new GameProfile("3f1c2a9b7d4e4f6a8b0c1d2e3f4a5b6c", "Steve"));
+    static readonly Session Session = Samples.Steve;
 
     static (ApiClient Api, FakeHttp Http) Client(Func<string, HttpResponseMessage> byPath)
     {
@@ -113,7 +113,7 @@ public class ApiClientTests
             ? FakeHttp.Json("""{"error":"ForbiddenOperationException","errorMessage":"Invalid token."}""", HttpStatusCode.Forbidden)
             : FakeHttp.Json("""{"accessToken":"fresh","clientToken":"client"}"""));
         Assert.Equal(Session with { AccessToken = "fresh" }, await api.EnsureValidAsync(Session));
-        Assert.Equal(("tok", "client"), ((string?)Body(http, 1)["accessToken"], (string?)Body(http, 1)["clientToken"]));
+        Assert.Equal(("tok123", "client"), ((string?)Body(http, 1)["accessToken"], (string?)Body(http, 1)["clientToken"]));
 
         var (rejecting, _) = Client(_ => FakeHttp.Json("""{"error":"ForbiddenOperationException","errorMessage":"Invalid token."}""", HttpStatusCode.Forbidden));
         Assert.Null(await rejecting.RefreshAsync(Session));
@@ -125,7 +125,7 @@ public class ApiClientTests
         var (api, http) = Client(_ => new HttpResponseMessage(HttpStatusCode.InternalServerError));
         await api.LogoutAsync(Session);
         Assert.EndsWith("/authserver/invalidate", http.Requests[0].Request.RequestUri!.AbsolutePath);
-        Assert.Equal("tok", (string?)Body(http, 0)["accessToken"]);
+        Assert.Equal("tok123", (string?)Body(http, 0)["accessToken"]);
     }
 
     [Fact]
@@ -137,7 +137,7 @@ public class ApiClientTests
             """));
         var profile = await api.GetProfileAsync(Session);
         Assert.Equal((150L, "silver"), (profile.Balances.Premium.Amount, profile.Loyalty.Tier));
-        Assert.Equal("Bearer tok", http.Requests[0].Request.Headers.Authorization!.ToString());
+        Assert.Equal("Bearer tok123", http.Requests[0].Request.Headers.Authorization!.ToString());
     }
 
     [Fact]

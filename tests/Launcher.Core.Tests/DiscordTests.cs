@@ -3,6 +3,7 @@ using System.Text;
 using System.Text.Json.Nodes;
 using Launcher.Core.Api;
 using Launcher.Core.Discord;
+using static Launcher.Core.Tests.Samples;
 
 namespace Launcher.Core.Tests;
 
@@ -126,9 +127,6 @@ public class DiscordTests
             "/tmp/discord-ipc-3", "/tmp/app/com.discordapp.Discord/discord-ipc-3", "/tmp/snap.discord/discord-ipc-3",
         ], DiscordIpc.UnixSocketPaths(name => env.GetValueOrDefault(name), 3));
     }
-
-    static Branding Brand(BrandDiscord? discord) => new("Craftia", new("https://site.example/", "a", "y", "t", "r"), new("C", "M"),
-        new("#0", "#1", "#2", "#3", "#4", "#5", "#6", "#7", "#8", "4px"), new("https://logo", "f", Mark: "https://mark"), discord);
 
     static PackSummary Pack(string kind, string? tagline) =>
         new("sky", "SkyBlock", "g", "1.20.1", "fabric", 17, 2048, new("1", "ab", DateTimeOffset.UnixEpoch), 5, kind, Tagline: tagline);

@@ -1,5 +1,6 @@
 using System.Net;
 using System.Text;
+using Launcher.Core.Api;
 
 namespace Launcher.Core.Tests;
 
@@ -17,6 +18,15 @@ sealed class FakeHttp(Func<HttpRequestMessage, HttpResponseMessage> answer) : Ht
 
     public static HttpResponseMessage Json(string json, HttpStatusCode status = HttpStatusCode.OK) =>
         new(status) { Content = new StringContent(json, Encoding.UTF8, "application/json") };
+}
+
+// Общие образцы: сессия игрока и брендинг с секцией Discord или без неё.
+static class Samples
+{
+    public static readonly Session Steve = new("tok123", "client", new GameProfile("3f1c2a9b7d4e4f6a8b0c1d2e3f4a5b6c", "Steve"));
+
+    public static Branding Brand(BrandDiscord? discord) => new("Craftia", new("https://site.example/", "a", "y", "t", "r"), new("C", "M"),
+        new("#0", "#1", "#2", "#3", "#4", "#5", "#6", "#7", "#8", "4px"), new("https://logo", "f", Mark: "https://mark"), discord);
 }
 
 // Синхронный IProgress: кадры приходят по порядку, без пула потоков.

@@ -1,12 +1,12 @@
 using Launcher.Core.Api;
 using Launcher.Core.Launch;
+using static Launcher.Core.Tests.Samples;
 
 namespace Launcher.Core.Tests;
 
 public class LaunchTests
 {
     readonly string _dir = Directory.CreateTempSubdirectory().FullName;
-    static readonly Session Steve = new("tok123", "client", new GameProfile("3f1c2a9b7d4e4f6a8b0c1d2e3f4a5b6c", "Steve"));
 
     static ManifestFile F(string path, string kind) => new(path, "linux", kind, "", 0, "", true);
 

@@ -33,8 +33,7 @@ public class StorageTests
         storage.SaveSettings(settings);
         Assert.Equal(settings, new AppStorage("unused", _dir).LoadSettings());
 
-        var branding = new Branding("Craftia", new("https://s", "a", "y", "t", "r"), new("C", "M"),
-            new("#0", "#1", "#2", "#3", "#4", "#5", "#6", "#7", "#8", "4px"), new("logo", "icon"), new("123"));
+        var branding = Samples.Brand(new("123"));
         storage.SaveBranding(branding);
         Assert.Equal("123", storage.LoadBranding()!.Discord!.AppId);
 
@@ -46,7 +45,7 @@ public class StorageTests
     public void SessionIsSavedOwnerOnlyLoadedAndCleared()
     {
         var storage = new AppStorage("unused", _dir);
-        var session = new Session("tok", "client", new GameProfile("3f1c2a9b7d4e4f6a8b0c1d2e3f4a5b6c", "Steve"));
+        var session = Samples.Steve;
         storage.SaveSession(session);
         Assert.Equal(session, storage.LoadSession());
         if (OperatingSystem.IsLinux())

@@ -16,7 +16,7 @@ public class SyncTests
         ? new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(body) }
         : new HttpResponseMessage(HttpStatusCode.NotFound));
 
-    static ManifestFile File(string path, string body, bool overwrite = true) => new(path, "any", "mod",
+    static ManifestFile Entry(string path, string body, bool overwrite = true) => new(path, "any", "mod",
         Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(body))), body.Length, "http://files/" + path, overwrite);
 
     string At(string rel) => Path.Combine(_dir, rel);
@@ -24,19 +24,19 @@ public class SyncTests
     [Fact]
     public async Task SyncDownloadsMissingFilesAndTrustsVerifiedOnesNextTime()
     {
-        var files = _served.Select(f => File(f.Key, f.Value)).ToList();
+        var files = _served.Select(f => Entry(f.Key, f.Value)).ToList();
         var sync = new FileSync(new HttpClient(_http));
         var progress = new Collect<SyncProgress>();
 
         Assert.Equal(new SyncResult(2, 2, 0, 12), await sync.SyncAsync(_dir, files, progress));
-        Assert.Equal("mod a", System.IO.File.ReadAllText(At("mods/a.jar")));
+        Assert.Equal("mod a", File.ReadAllText(At("mods/a.jar")));
         Assert.Equal(["check", "check", "download", "download", "done"], progress.Items.Select(p => p.Phase));
         Assert.Equal(new SyncProgress("done", 2, 2, 12, 12, null), progress.Items[^1]);
 
         // Same size and time: the cached hash stands, so the changed bytes go unnoticed and nothing is fetched.
-        var stamp = System.IO.File.GetLastWriteTimeUtc(At("mods/a.jar"));
-        System.IO.File.WriteAllText(At("mods/a.jar"), "mod b");
-        System.IO.File.SetLastWriteTimeUtc(At("mods/a.jar"), stamp);
+        var stamp = File.GetLastWriteTimeUtc(At("mods/a.jar"));
+        File.WriteAllText(At("mods/a.jar"), "mod b");
+        File.SetLastWriteTimeUtc(At("mods/a.jar"), stamp);
         Assert.Equal(new SyncResult(2, 0, 0, 0), await sync.SyncAsync(_dir, files));
         Assert.Equal(2, _http.Requests.Count);
     }
@@ -45,25 +45,25 @@ public class SyncTests
     public async Task ChangedFileIsFetchedAgainUnlessOverwriteIsOff()
     {
         Directory.CreateDirectory(At("mods"));
-        System.IO.File.WriteAllText(At("mods/a.jar"), "mod x");
-        System.IO.File.WriteAllText(At("options.txt"), "lang:en");
+        File.WriteAllText(At("mods/a.jar"), "mod x");
+        File.WriteAllText(At("options.txt"), "lang:en");
         var r = await new FileSync(new HttpClient(_http)).SyncAsync(_dir,
-            [File("mods/a.jar", "mod a"), File("options.txt", "lang:ru", overwrite: false)]);
+            [Entry("mods/a.jar", "mod a"), Entry("options.txt", "lang:ru", overwrite: false)]);
         Assert.Equal(1, r.Downloaded);
-        Assert.Equal("mod a", System.IO.File.ReadAllText(At("mods/a.jar")));
-        Assert.Equal("lang:en", System.IO.File.ReadAllText(At("options.txt")));
+        Assert.Equal("mod a", File.ReadAllText(At("mods/a.jar")));
+        Assert.Equal("lang:en", File.ReadAllText(At("options.txt")));
     }
 
     [Fact]
     public async Task FilesTheManifestLacksAreRemovedOnlyInManagedFolders()
     {
         Directory.CreateDirectory(At("mods/old"));
-        System.IO.File.WriteAllText(At("mods/old/gone.jar"), "x");
-        System.IO.File.WriteAllText(At("screenshot.png"), "x");
-        var r = await new FileSync(new HttpClient(_http)).SyncAsync(_dir, [File("mods/a.jar", "mod a")]);
+        File.WriteAllText(At("mods/old/gone.jar"), "x");
+        File.WriteAllText(At("screenshot.png"), "x");
+        var r = await new FileSync(new HttpClient(_http)).SyncAsync(_dir, [Entry("mods/a.jar", "mod a")]);
         Assert.Equal(1, r.Removed);
-        Assert.False(System.IO.File.Exists(At("mods/old/gone.jar")));
-        Assert.True(System.IO.File.Exists(At("screenshot.png")));
+        Assert.False(File.Exists(At("mods/old/gone.jar")));
+        Assert.True(File.Exists(At("screenshot.png")));
     }
 
     [Theory]
@@ -71,7 +71,7 @@ public class SyncTests
     [InlineData("mods/missing.jar", "mod a")] // the file server answers 404
     public async Task ABadDownloadThrowsAndLeavesNoFile(string path, string body)
     {
-        var f = File(path, body);
+        var f = Entry(path, body);
         await Assert.ThrowsAsync<SyncException>(() => new FileSync(new HttpClient(_http)).SyncAsync(_dir, [f]));
         Assert.Empty(Directory.Exists(At("mods")) ? Directory.GetFiles(At("mods")) : []);
     }
