@@ -33,7 +33,9 @@ public sealed class ApiClient
     {
         if (!res.IsSuccessStatusCode)
         {
-            var err = await res.Content.ReadFromJsonAsync<MojangError>(Json, ct).ConfigureAwait(false);
+            // A body that is not JSON (a proxy's HTML page, an empty 404) leaves only the status code.
+            MojangError? err = null;
+            try { err = await res.Content.ReadFromJsonAsync<MojangError>(Json, ct).ConfigureAwait(false); } catch (JsonException) { }
             throw new LauncherApiException(err?.ErrorMessage ?? $"Сервер ответил {(int)res.StatusCode}", res.StatusCode);
         }
 
@@ -103,7 +105,8 @@ public sealed class ApiClient
         // This is checked before Read, so these messages replace the generic error text.
         if (res.StatusCode == HttpStatusCode.Forbidden)
         {
-            var err = await res.Content.ReadFromJsonAsync<MojangError>(Json, ct).ConfigureAwait(false);
+            MojangError? err = null;
+            try { err = await res.Content.ReadFromJsonAsync<MojangError>(Json, ct).ConfigureAwait(false); } catch (JsonException) { }
             var msg = err?.ErrorMessage switch
             {
                 "Invalid credentials." => "Слишком много попыток входа. Подождите несколько минут.", // rate-limit, не пароль

@@ -66,12 +66,12 @@ public sealed class DiscordPresence : IAsyncDisposable
             catch (Exception e) when (e is IOException or OperationCanceledException or ObjectDisposedException
                                          or System.Text.Json.JsonException or SocketException)
             {
-                // Отмену вызывающего пробрасываем. Разрыв, таймаут или сбой протокола —
-                // канал закрываем, следующий вызов откроет его заново.
+                // Канал закрываем при любом сбое, и при отмене тоже: кадр мог остаться недописанным или
+                // недочитанным. Следующий вызов откроет его заново. Отмену вызывающего пробрасываем.
+                await DropAsync().ConfigureAwait(false);
                 if (ct.IsCancellationRequested) throw;
                 // Our own timeout arrives as OperationCanceledException while ct is not cancelled,
                 // so it ends here with false.
-                await DropAsync().ConfigureAwait(false);
                 return false;
             }
         }
@@ -150,6 +150,7 @@ public sealed class DiscordPresence : IAsyncDisposable
                 {
                     await pipe.DisposeAsync().ConfigureAwait(false);
                 }
+                catch (OperationCanceledException) { await pipe.DisposeAsync().ConfigureAwait(false); throw; }
             }
             else
             {
@@ -167,6 +168,7 @@ public sealed class DiscordPresence : IAsyncDisposable
                     {
                         socket.Dispose(); // есть файл, да никого не слушает — следующий путь
                     }
+                    catch (OperationCanceledException) { socket.Dispose(); throw; }
                 }
             }
         }

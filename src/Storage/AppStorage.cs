@@ -83,12 +83,13 @@ public sealed class AppStorage
         // user, yields null, and the user simply logs in again.
         try
         {
-            if (OperatingSystem.IsMacOS() && _keychain)
+            var p = Path.Combine(Root, "session.bin");
+            // session.bin exists beside the keychain only when the last keychain write failed, so it is newer.
+            if (OperatingSystem.IsMacOS() && _keychain && !File.Exists(p))
             {
                 var macRaw = MacKeychain.Read(_keychainService, KeychainAccount);
                 return macRaw is null ? null : JsonSerializer.Deserialize<Session>(macRaw, Json);
             }
-            var p = Path.Combine(Root, "session.bin");
             if (!File.Exists(p)) return null;
             var raw = File.ReadAllBytes(p);
             // Only Windows encrypts the file; elsewhere session.bin holds plain JSON and relies on
@@ -104,8 +105,9 @@ public sealed class AppStorage
         var bytes = JsonSerializer.SerializeToUtf8Bytes(s, Json);
         if (OperatingSystem.IsMacOS() && _keychain)
         {
-            // A failed keychain write falls through to the file path below.
-            try { MacKeychain.Write(_keychainService, KeychainAccount, bytes); return; }
+            // A failed keychain write falls through to the file path below; a successful one removes
+            // an older fallback file, which LoadSession would otherwise prefer.
+            try { MacKeychain.Write(_keychainService, KeychainAccount, bytes); File.Delete(Path.Combine(Root, "session.bin")); return; }
             catch { /* запасной канал — файл, иначе сессия не сохранится вообще */ }
         }
         if (OperatingSystem.IsWindows())

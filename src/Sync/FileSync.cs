@@ -47,9 +47,11 @@ public sealed class FileSync
 
         // ── 1. Проверка (последовательно, чтобы не нагружать диск параллельным чтением) ──
         var toDownload = new List<(ManifestFile File, string Target)>();
-        // Comparison ignores case, so cleanup won't delete a file whose on-disk case differs from
-        // the manifest.
-        var expected = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        // Comparison ignores case only where the file system does (Windows, macOS), so cleanup won't
+        // delete a file whose on-disk case differs from the manifest, yet a case-only rename elsewhere
+        // removes the old file.
+        var expected = new HashSet<string>(OperatingSystem.IsWindows() || OperatingSystem.IsMacOS()
+            ? StringComparer.OrdinalIgnoreCase : StringComparer.Ordinal);
         var i = 0;
         foreach (var f in files)
         {

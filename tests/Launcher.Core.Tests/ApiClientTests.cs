@@ -141,11 +141,18 @@ public class ApiClientTests
     }
 
     [Fact]
-    public async Task AnErrorBodyAndATransportFailureBecomeLauncherApiException()
+    public async Task AnErrorBodyANonJsonErrorAndATransportFailureBecomeLauncherApiException()
     {
         var (api, _) = Client(_ => FakeHttp.Json("""{"error":"NotFound","errorMessage":"no such pack"}""", HttpStatusCode.NotFound));
         var e = await Assert.ThrowsAsync<LauncherApiException>(() => api.GetManifestAsync("x", "linux"));
         Assert.Equal(("no such pack", HttpStatusCode.NotFound), (e.Message, e.Status));
+
+        var (gateway, _) = Client(_ => new(HttpStatusCode.BadGateway) { Content = new StringContent("<html>502 Bad Gateway</html>") });
+        e = await Assert.ThrowsAsync<LauncherApiException>(() => gateway.GetBrandingAsync());
+        Assert.Equal(("Сервер ответил 502", HttpStatusCode.BadGateway), (e.Message, e.Status));
+        var (proxy403, _) = Client(_ => new(HttpStatusCode.Forbidden) { Content = new StringContent("<html>403</html>") });
+        e = await Assert.ThrowsAsync<LauncherApiException>(() => proxy403.LoginAsync("steve", "pw"));
+        Assert.Equal(HttpStatusCode.Forbidden, e.Status);
 
         var (down, _) = Client(_ => throw new HttpRequestException("refused"));
         e = await Assert.ThrowsAsync<LauncherApiException>(() => down.GetPacksAsync());

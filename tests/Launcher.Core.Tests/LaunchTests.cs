@@ -85,7 +85,7 @@ public class LaunchTests
     public async Task StartLogsTheCommandLineAndTheGamesOutputWithTheTokenMasked()
     {
         Directory.CreateDirectory(At("runtime/bin"));
-        File.WriteAllText(At("runtime/bin/java"), "#!/bin/sh\necho \"game got $*\"\necho \"error tok123\" >&2\n");
+        File.WriteAllText(At("runtime/bin/java"), "#!/bin/sh\necho \"game got $*\"\necho \"error tok123\" >&2\n(sleep 0.3; echo late) &\n");
         var psi = LaunchBuilder.Build(M(), Steve, new LaunchOptions(_dir, 1024));
 
         using var game = GameProcess.Start(psi, Steve);
@@ -98,6 +98,8 @@ public class LaunchTests
         Assert.Contains("--accessToken *** --uuid", log);
         Assert.Contains("error ***", log);
         Assert.DoesNotContain("tok123", log);
+        // Output that comes after the game has exited still reaches the log.
+        Assert.Contains("late", log);
     }
 
     [Theory]
