@@ -33,15 +33,20 @@ public sealed class ApiClient
     {
         if (!res.IsSuccessStatusCode)
         {
-            // A body that is not JSON (a proxy's HTML page, an empty 404) leaves only the status code.
-            MojangError? err = null;
-            try { err = await res.Content.ReadFromJsonAsync<MojangError>(Json, ct).ConfigureAwait(false); } catch (JsonException) { }
+            var err = await ReadError(res, ct).ConfigureAwait(false);
             throw new LauncherApiException(err?.ErrorMessage ?? $"Сервер ответил {(int)res.StatusCode}", res.StatusCode);
         }
 
         // A literal JSON null body also throws, so callers never receive null.
         return await res.Content.ReadFromJsonAsync<T>(Json, ct).ConfigureAwait(false)
                ?? throw new LauncherApiException("Пустой ответ сервера");
+    }
+
+    // A body that is not JSON (a proxy's HTML page, an empty 404) gives null: only the status code is left.
+    private static async Task<MojangError?> ReadError(HttpResponseMessage res, CancellationToken ct)
+    {
+        try { return await res.Content.ReadFromJsonAsync<MojangError>(Json, ct).ConfigureAwait(false); }
+        catch (JsonException) { return null; }
     }
 
     private async Task<HttpResponseMessage> Send(HttpRequestMessage req, CancellationToken ct)
@@ -105,8 +110,7 @@ public sealed class ApiClient
         // This is checked before Read, so these messages replace the generic error text.
         if (res.StatusCode == HttpStatusCode.Forbidden)
         {
-            MojangError? err = null;
-            try { err = await res.Content.ReadFromJsonAsync<MojangError>(Json, ct).ConfigureAwait(false); } catch (JsonException) { }
+            var err = await ReadError(res, ct).ConfigureAwait(false);
             var msg = err?.ErrorMessage switch
             {
                 "Invalid credentials." => "Слишком много попыток входа. Подождите несколько минут.", // rate-limit, не пароль

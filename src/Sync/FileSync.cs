@@ -16,6 +16,11 @@ public sealed class FileSync
 
     private const string StateDir = ".launcher"; // скрытая служебная папка: кэш проверок
 
+    // Paths compare ignoring case only where the file system does (Windows, macOS): elsewhere a
+    // case-only rename in the manifest is a different file, and the old one is a stray.
+    private static readonly StringComparer PathComparer =
+        OperatingSystem.IsWindows() || OperatingSystem.IsMacOS() ? StringComparer.OrdinalIgnoreCase : StringComparer.Ordinal;
+
     private readonly HttpClient _http;
     private readonly int _parallelism;
     private readonly long _intervalTicks;
@@ -47,11 +52,9 @@ public sealed class FileSync
 
         // ── 1. Проверка (последовательно, чтобы не нагружать диск параллельным чтением) ──
         var toDownload = new List<(ManifestFile File, string Target)>();
-        // Comparison ignores case only where the file system does (Windows, macOS), so cleanup won't
-        // delete a file whose on-disk case differs from the manifest, yet a case-only rename elsewhere
-        // removes the old file.
-        var expected = new HashSet<string>(OperatingSystem.IsWindows() || OperatingSystem.IsMacOS()
-            ? StringComparer.OrdinalIgnoreCase : StringComparer.Ordinal);
+        // Comparison follows the file system's case rule, so cleanup won't delete a file whose
+        // on-disk case differs from the manifest where the two are one file.
+        var expected = new HashSet<string>(PathComparer);
         var i = 0;
         foreach (var f in files)
         {
@@ -211,8 +214,8 @@ public sealed class FileSync
     {
         // A missing or unreadable cache yields an empty one, which only costs a rehash. The
         // comparer must be re-supplied because JSON does not carry it.
-        try { return new(System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, CacheEntry>>(File.ReadAllText(path)) ?? new(), StringComparer.OrdinalIgnoreCase); }
-        catch { return new(StringComparer.OrdinalIgnoreCase); }
+        try { return new(System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, CacheEntry>>(File.ReadAllText(path)) ?? new(), PathComparer); }
+        catch { return new(PathComparer); }
     }
 
     private static void SaveCache(string path, ConcurrentDictionary<string, CacheEntry> cache)
