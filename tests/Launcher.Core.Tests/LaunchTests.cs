@@ -70,7 +70,7 @@ public class LaunchTests
         Directory.CreateDirectory(At("runtime/bin"));
         File.WriteAllText(At("runtime/bin/java"), "");
         Assert.Equal(At("runtime/bin/java"), LaunchBuilder.ResolveJava(_dir, "/nowhere/java", 17, windows: false));
-        Assert.True(!OperatingSystem.IsWindows() && File.GetUnixFileMode(At("runtime/bin/java")).HasFlag(UnixFileMode.UserExecute));
+        Assert.True(OperatingSystem.IsWindows() || File.GetUnixFileMode(At("runtime/bin/java")).HasFlag(UnixFileMode.UserExecute));
         Assert.Throws<LaunchException>(() => LaunchBuilder.ResolveJava(At("empty"), "/nowhere/java", 17, windows: false));
     }
 
