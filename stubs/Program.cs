@@ -17,6 +17,7 @@ var lifetime = TimeSpan.FromSeconds(app.Configuration.GetValue("TokenLifetimeSec
 var tokens = new ConcurrentDictionary<string, Token>();
 var failures = new ConcurrentDictionary<string, (int Count, DateTimeOffset Last)>();
 const int MaxFailures = 5;
+var failureWindow = TimeSpan.FromMinutes(1);
 
 // Картинки и файлы сборок — статикой: ETag и 304 на If-None-Match даёт сам middleware.
 app.UseStaticFiles(new StaticFileOptions { FileProvider = new PhysicalFileProvider(Path.Combine(data, "assets")), RequestPath = "/assets" });
@@ -26,6 +27,7 @@ JsonNode Load(params string[] path) => JsonNode.Parse(File.ReadAllText(Path.Comb
 string BaseUrl(HttpRequest r) => $"{r.Scheme}://{r.Host}/";
 IResult Error(int status, string error, string message) => Results.Json(new { error, errorMessage = message }, statusCode: status);
 JsonArray Accounts() => Load("accounts.json").AsArray();
+JsonNode Account(string id) => Accounts().First(a => (string?)a!["id"] == id)!;
 string Sha256(byte[] bytes) => Convert.ToHexStringLower(SHA256.HashData(bytes));
 
 // Все файлы сборки с их метаданными из pack.json; хеш и размер — по байтам на диске. Адреса нет: он от запроса.
@@ -120,7 +122,7 @@ app.MapGet("/api/v1/user/profile", (HttpRequest req) =>
     var bearer = req.Headers.Authorization.ToString();
     if (!bearer.StartsWith("Bearer ") || !tokens.TryGetValue(bearer[7..], out var t) || t.Expires < DateTimeOffset.UtcNow)
         return Error(401, "Unauthorized", "Недействительный токен");
-    var acc = Accounts().First(a => (string?)a!["id"] == t.AccountId)!;
+    var acc = Account(t.AccountId);
     return Results.Json(new
     {
         user = new { id = (string?)acc["id"], email = (string?)acc["email"] },
@@ -148,12 +150,12 @@ app.MapPost("/api/yggdrasil/authserver/authenticate", (JsonObject body) =>
 {
     var login = (string?)body["username"] ?? "";
     // Подряд неудачные входы одного логина: дальше ответ «Invalid credentials.», пока минута не пройдёт.
-    if (failures.TryGetValue(login, out var f) && f.Count >= MaxFailures && DateTimeOffset.UtcNow - f.Last < TimeSpan.FromMinutes(1))
+    if (failures.TryGetValue(login, out var f) && f.Count >= MaxFailures && DateTimeOffset.UtcNow - f.Last < failureWindow)
         return Error(403, "ForbiddenOperationException", "Invalid credentials.");
     var acc = Accounts().FirstOrDefault(a => (string?)a!["login"] == login);
     if (acc is null || (string?)acc["password"] != (string?)body["password"])
     {
-        failures.AddOrUpdate(login, _ => (1, DateTimeOffset.UtcNow), (_, old) => (DateTimeOffset.UtcNow - old.Last < TimeSpan.FromMinutes(1) ? old.Count + 1 : 1, DateTimeOffset.UtcNow));
+        failures.AddOrUpdate(login, _ => (1, DateTimeOffset.UtcNow), (_, old) => (DateTimeOffset.UtcNow - old.Last < failureWindow ? old.Count + 1 : 1, DateTimeOffset.UtcNow));
         return Error(403, "ForbiddenOperationException", "Invalid credentials. Invalid username or password.");
     }
     failures.TryRemove(login, out _);
@@ -186,7 +188,7 @@ app.MapPost("/api/yggdrasil/authserver/refresh", (JsonObject body) =>
     {
         if (profile is not null)
             return Error(400, "IllegalArgumentException", "Access token already has a profile assigned.");
-        profile = Accounts().First(a => (string?)a!["id"] == t.AccountId)!["profiles"]!.AsArray()
+        profile = Account(t.AccountId)["profiles"]!.AsArray()
             .FirstOrDefault(p => (string?)p!["id"] == (string?)wanted["id"]);
         if (profile is null) return Error(403, "ForbiddenOperationException", "Invalid profile.");
     }
