@@ -33,7 +33,7 @@ public class DiscordTests
             await Send(peer, DiscordIpc.OpFrame, """{"cmd":"DISPATCH","evt":"READY"}""");
         }
         var frame = await Next(peer);
-        await Send(peer, DiscordIpc.OpFrame, $$"""{"nonce":"other"}""");
+        await Send(peer, DiscordIpc.OpFrame, """{"nonce":"other"}""");
         await Send(peer, DiscordIpc.OpFrame, $$"""{"cmd":"SET_ACTIVITY","evt":{{evt}},"nonce":"{{frame["nonce"]}}"}""");
         return frame;
     }
